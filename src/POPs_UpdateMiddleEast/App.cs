@@ -29,6 +29,8 @@ namespace POPs_UpdateMiddleEast
 
         public static string DBUserPass { get; set; }
 
+        static Mutex mutex;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e); 
@@ -56,7 +58,7 @@ namespace POPs_UpdateMiddleEast
             string processName = Assembly.GetExecutingAssembly().GetName().Name;
 
             bool createdNew;
-            Mutex mutex = new Mutex(true, processName, out createdNew);
+            mutex = new Mutex(true, processName, out createdNew);
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
