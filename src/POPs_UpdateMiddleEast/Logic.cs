@@ -30,6 +30,9 @@ namespace POPs_UpdateMiddleEast
         int[] VersionRange;
 
         bool init;
+        bool eventSubscribed;
+        ManualResetEvent executionBlock = new ManualResetEvent(false);
+        Thread ct;
 
         public enum SuccessHandler
         {
@@ -138,14 +141,12 @@ namespace POPs_UpdateMiddleEast
             try
             {
                 var tst = TimeZoneInfo.FindSystemTimeZoneById("Arabian Standard Time");
-                var ct = Thread.CurrentThread;
+                ct = Thread.CurrentThread;
 
                 string dbName = "POPSR";
 
                 string serverInstance = App.GetServerIP();
                 string iniDatPath = PathHelper.GetPOPsFolder() + @"\POPs_DB.DAT";
-                bool eventSubscribed = false;
-                ManualResetEvent executionBlock = new ManualResetEvent(false);
                 int overallPercentage = 0;
 
                 if (string.IsNullOrEmpty(serverInstance))
@@ -260,7 +261,7 @@ namespace POPs_UpdateMiddleEast
                             executionBlock.WaitOne();
                         }
 
-                        UpdateStatus(0, overallPercentage + (5 / VersionRange.Length));
+                        UpdateStatus(0, lastP2 + (5.0 / VersionRange.Length));
                     }
                 }
 
@@ -282,7 +283,7 @@ namespace POPs_UpdateMiddleEast
                                 executionBlock.WaitOne();
                             }
 
-                            UpdateStatus(0, overallPercentage + (5 / VersionRange.Length));
+                            UpdateStatus(0, lastP2 + (5.0 / VersionRange.Length));
                         }
                     }
                 }
@@ -298,7 +299,7 @@ namespace POPs_UpdateMiddleEast
                         executionBlock.WaitOne();
                     }
 
-                    UpdateStatus(0, overallPercentage + (5 / VersionRange.Length));
+                    UpdateStatus(0, lastP2 + (5.0 / VersionRange.Length));
                 }
 
                 String statusMessage = "Downloading POPs Restaurant...";
