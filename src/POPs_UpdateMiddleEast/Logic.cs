@@ -146,7 +146,6 @@ namespace POPs_UpdateMiddleEast
                 string dbName = "POPSR";
 
                 string serverInstance = App.GetServerIP();
-                string iniDatPath = PathHelper.GetPOPsFolder() + @"\POPs_DB.DAT";
                 int overallPercentage = 0;
 
                 if (string.IsNullOrEmpty(serverInstance))
@@ -435,7 +434,7 @@ namespace POPs_UpdateMiddleEast
                 if (Success != null)
                     Success(SuccessHandler.UpdateInstalled, null);
             }
-            catch (ThreadAbortException tex)
+            catch (ThreadAbortException)
             {
                 //thread aborted!
             }
