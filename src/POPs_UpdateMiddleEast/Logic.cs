@@ -32,7 +32,7 @@ namespace POPs_UpdateMiddleEast
         bool init;
         bool eventSubscribed;
         ManualResetEvent executionBlock = new ManualResetEvent(false);
-        Thread ct;
+        Thread updateThread;
 
         public enum SuccessHandler
         {
@@ -140,8 +140,8 @@ namespace POPs_UpdateMiddleEast
         {
             try
             {
-                var tst = TimeZoneInfo.FindSystemTimeZoneById("Arabian Standard Time");
-                ct = Thread.CurrentThread;
+                var arabianTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Arabian Standard Time");
+                updateThread = Thread.CurrentThread;
 
                 string dbName = "POPSR";
 
@@ -174,7 +174,7 @@ namespace POPs_UpdateMiddleEast
                     {
                         if (Error != null)
                             Error(ErrorHandler.UnknownError, e);
-                        ct.Abort();
+                        updateThread.Abort();
                     };
                     eventSubscribed = true;
                 }
@@ -248,7 +248,7 @@ namespace POPs_UpdateMiddleEast
                     overallPercentage = 15;
                     UpdateStatus(0, overallPercentage, "Downloading Additional Files...");
 
-                    updateLog.UpdateStart = TimeZoneInfo.ConvertTime(DateTime.Now, tst);
+                    updateLog.UpdateStart = TimeZoneInfo.ConvertTime(DateTime.Now, arabianTimeZone);
 
                     foreach (var version in VersionRange)
                     {
@@ -301,7 +301,7 @@ namespace POPs_UpdateMiddleEast
                     UpdateStatus(0, lastP2 + (5.0 / VersionRange.Length));
                 }
 
-                String statusMessage = "Downloading POPs Restaurant...";
+                string statusMessage = "Downloading POPs Restaurant...";
                 if (MainWindow.customVersionUpdateByNewForm == null ||
                     MainWindow.customVersionUpdateByNewForm.App == true)
                 {
@@ -344,7 +344,7 @@ namespace POPs_UpdateMiddleEast
 
                     overallPercentage = 70;
                     UpdateStatus(0, overallPercentage, "Applying Database Update ...");
-                    double fakePercentage = 1;
+                    double appliedVersions = 1;
                     foreach (var version in VersionRange)
                     {
                         if (versionXml.IsVersionHasSQL(version))
@@ -377,7 +377,7 @@ namespace POPs_UpdateMiddleEast
                             }
 
                             Thread.Sleep(500);
-                            UpdateStatus(0, overallPercentage + ((20) * (fakePercentage++ / VersionRange.Length)));
+                            UpdateStatus(0, overallPercentage + 20 * (appliedVersions++ / VersionRange.Length));
                         }
                     }                    
                 }
@@ -396,7 +396,7 @@ namespace POPs_UpdateMiddleEast
                     updateLog.CurrentVersion = v_str;
                     updateLog.PreviousVersion = LocalVersion.ToString().Insert(1, ".").Insert(3, ".").Insert(5, ".");
                     updateLog.ProductKey = regInfo.Product_Key;
-                    updateLog.UpdateEnd = TimeZoneInfo.ConvertTime(DateTime.Now, tst);
+                    updateLog.UpdateEnd = TimeZoneInfo.ConvertTime(DateTime.Now, arabianTimeZone);
                     updateLog.UpdaterVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                     REST_Helper.UpdateVersion(updateLog);
                 }
