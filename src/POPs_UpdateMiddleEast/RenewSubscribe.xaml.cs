@@ -16,7 +16,7 @@ namespace POPs_UpdateMiddleEast
 
             if(clsConfig.appType == clsConfig.AppType.POPs_RETAIL)
             {
-                textBox_Copy.Text = textBox_Copy.Text.Replace("Restaurant", "Retail");
+                noticeText.Text = noticeText.Text.Replace("Restaurant", "Retail");
             }
         }
 
